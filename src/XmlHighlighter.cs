@@ -7,8 +7,6 @@ using Avalonia.Media;
 
 namespace Pelvonor.ERechnung.Viewer;
 
-public enum XmlTok { Text, Tag, Attr, Value, Punct, Comment }
-
 /// <summary>Leichtgewichtige Einfärbung der Roh-XML ohne Parser (Tags, Attribute, Werte, Kommentare).</summary>
 public static class XmlHighlighter
 {
