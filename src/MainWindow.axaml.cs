@@ -58,7 +58,8 @@ public partial class MainWindow : Window
         BtnAbout.Click += async (_, _) => await new AboutWindow().ShowDialog(this);
         BannerClose.Click += (_, _) => Banner.IsVisible = false;
 
-        KeyDown += OnKeyDown;
+        // Tunnel: the window's keyboard navigation would otherwise take Ctrl+Tab before this handler.
+        AddHandler(KeyDownEvent, OnKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         UpdateThemeButton();
         RefreshRecent();
         UpdateState();

@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Dialogs;
 using Avalonia.Headless;
 using Pelvonor.ERechnung.Viewer;
 
@@ -15,6 +16,8 @@ public static class TestApp
         return AppBuilder.Configure<App>()
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            // Avalonia's own storage provider, so a test can hand real files to drag and drop.
+            .UseManagedSystemDialogs()
             .WithInterFont();
     }
 
