@@ -53,7 +53,7 @@ public static class Catalogs
         "10" => "Bargeld",
         "20" => "Scheck",
         "30" => "Überweisung",
-        "31" => "Abbuchung",
+        "31" => "Überweisung",
         "42" => "Zahlung auf Bankkonto",
         "48" => "Kartenzahlung",
         "49" => "Lastschrift",

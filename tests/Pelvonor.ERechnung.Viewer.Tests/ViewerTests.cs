@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 
 namespace Pelvonor.ERechnung.Viewer.Tests;
@@ -91,6 +92,20 @@ public class ViewerTests
         Assert.Equal("Pelvonor E-Rechnung Viewer", w.Title);
         Assert.Contains(App.Settings.Recent, p => p == ubl);
         Assert.True(Get<StackPanel>(w, "RecentPanel").IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task Ctrl_u_shows_the_xml_and_copy_puts_all_of_it_on_the_clipboard()
+    {
+        var w = NewWindow();
+        await w.OpenPathsAsync(new[] { TestApp.Sample("cii-invoice.xml") });
+        w.KeyPress(Key.U, RawInputModifiers.Control);
+        var xml = Get<ContentControl>(w, "XmlHost");
+        Assert.True(xml.IsVisible);
+        Assert.False(Get<ScrollViewer>(w, "DocScroll").IsVisible);
+        var copy = xml.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Alles kopieren"));
+        copy.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(File.ReadAllText(TestApp.Sample("cii-invoice.xml")), await w.Clipboard!.GetTextAsync());
     }
 
     [AvaloniaFact]
