@@ -7,7 +7,7 @@ public sealed class AppSettings
 {
     /// <summary>Pfad der Einstellungsdatei; Tests setzen ihn auf einen temporären Ordner.</summary>
     public static string FilePath { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Pelvonor", "E-Rechnung-Viewer", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Pelvonor", "E-Rechnung-Viewer", "settings.json");
 
     /// <summary>"auto" (folgt dem System), "light" oder "dark".</summary>
     public string Theme { get; set; } = "auto";

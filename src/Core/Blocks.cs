@@ -1,7 +1,7 @@
 namespace Pelvonor.ERechnung.Core;
 
-/// <summary>Ausrichtung einer Tabellenspalte; Left/Right sind andere Namen für Start/End.</summary>
-public enum Align { Start, Center, End, Left = Start, Right = End }
+/// <summary>Ausrichtung einer Tabellenspalte; Right ist ein anderer Name für End.</summary>
+public enum Align { Start, Center, End, Right = End }
 
 /// <summary>Betonung einer Textzeile; Bold ist ein anderer Name für Strong.</summary>
 public enum Emph { Normal, Strong, Muted, Accent, Bold = Strong }

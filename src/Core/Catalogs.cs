@@ -70,7 +70,7 @@ public static class Catalogs
     /// <summary>Umsatzsteuerkategorie (UNTDID 5305).</summary>
     public static string VatCategoryName(string? code) => code switch
     {
-        "S" => "Normalsatz",
+        "S" => "Steuerpflichtig",
         "Z" => "Nullsatz",
         "E" => "Steuerbefreit",
         "AE" => "Umkehrung der Steuerschuldnerschaft",

@@ -44,9 +44,9 @@ public static class InvoiceReader
         {
             using var doc = PdfDocument.Open(pdf);
             if (!doc.Advanced.TryGetEmbeddedFiles(out var files)) files = [];
-            var xmls = files.Where(f => f.Name.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)).ToList();
+            var xmls = files.Where(f => f.FileSpecification.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)).ToList();
             var file = PreferredNames
-                .Select(n => xmls.FirstOrDefault(f => string.Equals(f.Name, n, StringComparison.OrdinalIgnoreCase)))
+                .Select(n => xmls.FirstOrDefault(f => string.Equals(f.FileSpecification, n, StringComparison.OrdinalIgnoreCase)))
                 .FirstOrDefault(f => f != null) ?? xmls.FirstOrDefault();
             if (file == null)
                 throw new InvoiceFormatException("Das PDF enthält keine eingebettete Rechnungs-XML (kein ZUGFeRD / Factur-X).");
