@@ -381,7 +381,7 @@ public static class InvoiceViewBuilder
             var g = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             var names = new StackPanel { Spacing = 1 };
             // The title falls back in order: description, then file name, then ID, then "Anlage".
-            string title = string.IsNullOrWhiteSpace(att.Description) ? (att.FileName ?? att.Id ?? "Anlage") : att.Description!;
+            string title = string.IsNullOrWhiteSpace(att.Description) ? (string.IsNullOrWhiteSpace(att.FileName) ? att.Id ?? "Anlage" : att.FileName!) : att.Description!;
             names.Children.Add(Value(title, 13.5, FontWeight.SemiBold));
             var meta = new List<string>();
             if (!string.IsNullOrWhiteSpace(att.FileName)) meta.Add(att.FileName!);

@@ -322,6 +322,8 @@ public partial class MainWindow : Window
             RebuildTabs();
             UpdateState();
         }
+        // Closing a tab that is not shown keeps the shown one and only redraws the strip.
+        else if (t != current) RebuildTabs();
         else
         {
             // After removal, idx points at the tab that followed the closed one. Math.Min falls

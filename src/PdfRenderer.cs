@@ -192,7 +192,7 @@ public sealed class PdfRenderer : IDisposable
         y = MT;
         if (Vis)
         {
-            var f = Font(regular, 8f);
+            using var f = Font(regular, 8f);
             using var pa = Paint(Muted);
             canvas!.DrawText($"{Catalogs.InvoiceTypeName(inv.TypeCode, inv.IsCreditNote)} {inv.Number} – Fortsetzung",
                 ML, y + 8, f, pa);
@@ -217,7 +217,7 @@ public sealed class PdfRenderer : IDisposable
         using var pl = Paint(Line);
         canvas!.DrawRect(ML, yy - 10, CW, .6f, pl);
         DrawMark(ML, yy - 3, 11);
-        var f = Font(regular, 7f);
+        using var f = Font(regular, 7f);
         using var pt = Paint(Muted);
         canvas.DrawText("Lesbare Darstellung einer E-Rechnung – maßgeblich ist die strukturierte XML-Datei.  ·  "
                         + "Pelvonor E-Rechnung Viewer  ·  Pelvonor IT & Service GmbH", ML + 17, yy + 5, f, pt);
@@ -236,11 +236,12 @@ public sealed class PdfRenderer : IDisposable
         canvas.Translate(x + 56.083f * s, y + 84f * s);
         canvas.Scale(s);
         using (var p = new SKPaint { Color = Accent, IsAntialias = true })
-            canvas.DrawPath(SKPath.ParseSvgPathData("M -56.0830,-84.0000 L 3.9856,-84.0000 L 496.1221,642.0000 L 435.9200,642.0000 Z"), p);
+        using (var path = SKPath.ParseSvgPathData("M -56.0830,-84.0000 L 3.9856,-84.0000 L 496.1221,642.0000 L 435.9200,642.0000 Z"))
+            canvas.DrawPath(path, p);
         using (var p = new SKPaint { Color = Muted, IsAntialias = true })
         {
-            canvas.DrawPath(SKPath.ParseSvgPathData("M 293.7809,0.0000 L 360.9010,0.0000 L 220.8066,198.6840 L 188.0090,154.1334 Z"), p);
-            canvas.DrawPath(SKPath.ParseSvgPathData("M 131.5653,226.8034 L 163.8884,273.8575 L 71.1252,407.5000 L 2.4411,407.5000 Z"), p);
+            using (var path = SKPath.ParseSvgPathData("M 293.7809,0.0000 L 360.9010,0.0000 L 220.8066,198.6840 L 188.0090,154.1334 Z")) canvas.DrawPath(path, p);
+            using (var path = SKPath.ParseSvgPathData("M 131.5653,226.8034 L 163.8884,273.8575 L 71.1252,407.5000 L 2.4411,407.5000 Z")) canvas.DrawPath(path, p);
         }
         canvas.Restore();
     }
@@ -580,7 +581,7 @@ public sealed class PdfRenderer : IDisposable
         {
             // The title falls back from the description to the file name, then the id, then
             // "Anlage".
-            var title = string.IsNullOrWhiteSpace(att.Description) ? att.FileName ?? att.Id ?? "Anlage" : att.Description!;
+            var title = string.IsNullOrWhiteSpace(att.Description) ? string.IsNullOrWhiteSpace(att.FileName) ? att.Id ?? "Anlage" : att.FileName! : att.Description!;
             var parts = new List<string>();
             if (!string.IsNullOrWhiteSpace(att.FileName)) parts.Add(att.FileName!);
             if (!string.IsNullOrWhiteSpace(att.MimeType)) parts.Add(att.MimeType!);
