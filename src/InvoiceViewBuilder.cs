@@ -266,7 +266,7 @@ public static class InvoiceViewBuilder
                 if (i == 0 && r.Indent) cell.Margin = new Thickness(26, cell.Margin.Top, cell.Margin.Right, cell.Margin.Bottom);
                 // A right-aligned last column, such as a line total, is always semibold, whatever
                 // r.Bold says.
-                if (col.Align == Align.Right && i == t.Cols.Count - 1) cell.FontWeight = FontWeight.SemiBold;
+                if (col.Align == Align.End && i == t.Cols.Count - 1) cell.FontWeight = FontWeight.SemiBold;
                 Grid.SetColumn(cell, i);
                 grid.Children.Add(cell);
             }
@@ -301,7 +301,7 @@ public static class InvoiceViewBuilder
 
     static TextAlignment TA(Align a) => a switch
     {
-        Align.Right => TextAlignment.Right,
+        Align.End => TextAlignment.Right,
         Align.Center => TextAlignment.Center,
         _ => TextAlignment.Left,
     };

@@ -330,7 +330,7 @@ public sealed class PdfRenderer : IDisposable
         }
     }
 
-    private SKTypeface Tf(Emph e) => e == Emph.Bold ? semi : regular;
+    private SKTypeface Tf(Emph e) => e == Emph.Strong ? semi : regular;
     private SKColor Col(Emph e) => e switch { Emph.Muted => Muted, Emph.Accent => AccentText, _ => Ink };
 
     private void Section(string title)
@@ -386,7 +386,7 @@ public sealed class PdfRenderer : IDisposable
         h_ += Text(c.Title.ToUpperInvariant(), tx, top + h_, innerW, semi, 7f, AccentText, draw: draw) + K(3);
         foreach (var (text, em) in c.Lines)
         {
-            var size = em == Emph.Muted ? 8f : em == Emph.Bold ? 10f : 9f;
+            var size = em == Emph.Muted ? 8f : em == Emph.Strong ? 10f : 9f;
             h_ += Text(text, tx, top + h_, innerW, Tf(em), size, Col(em), draw: draw);
         }
         if (c.Details.Count > 0)

@@ -1,10 +1,10 @@
 namespace Pelvonor.ERechnung.Core;
 
-/// <summary>Ausrichtung einer Tabellenspalte; Right ist ein anderer Name für End.</summary>
-public enum Align { Start, Center, End, Right = End }
+/// <summary>Ausrichtung einer Tabellenspalte.</summary>
+public enum Align { Start, Center, End }
 
-/// <summary>Betonung einer Textzeile; Bold ist ein anderer Name für Strong.</summary>
-public enum Emph { Normal, Strong, Muted, Accent, Bold = Strong }
+/// <summary>Betonung einer Textzeile.</summary>
+public enum Emph { Normal, Strong, Muted, Accent }
 
 /// <summary>Ein Abschnitt der lesbaren Darstellung; Bildschirm und PDF zeichnen dieselben Blöcke.</summary>
 public abstract record Block;
