@@ -115,7 +115,7 @@ public static class InvoiceViewBuilder
         // The badge reflects only the worst level, and it counts only that level. For example, 2
         // errors and 3 warnings show "2 Abweichung(en)" and the warnings are not mentioned. Any
         // other level, including Info, falls to the default "keine Auffälligkeiten".
-        var (txt, brushWho, softWho) = worst switch
+        var (txt, brushKey, softKey) = worst switch
         {
             CheckLevel.Error => ($"Plausibilität: {checks.Count(c => c.Level == CheckLevel.Error)} Abweichung(en)", "ErrBrush", "ErrSoft"),
             CheckLevel.Warning => ($"Plausibilität: {checks.Count(c => c.Level == CheckLevel.Warning)} Hinweis(e)", "WarnBrush", "WarnSoft"),
@@ -124,9 +124,9 @@ public static class InvoiceViewBuilder
         var badge = new Border { CornerRadius = new CornerRadius(20), Padding = new Thickness(12, 5), VerticalAlignment = VerticalAlignment.Top,
             Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7,
                 Children = { new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center }
-                        .Dyn(Shape.FillProperty, brushWho),
-                    Label(txt, 12, brushWho, FontWeight.SemiBold) } } }
-            .Dyn(Border.BackgroundProperty, softWho);
+                        .Dyn(Shape.FillProperty, brushKey),
+                    Label(txt, 12, brushKey, FontWeight.SemiBold) } } }
+            .Dyn(Border.BackgroundProperty, softKey);
         Grid.SetColumn(badge, 1);
         grid.Children.Add(badge);
 

@@ -382,16 +382,16 @@ public sealed class PdfRenderer : IDisposable
 
         // The same code measures with draw false and then draws, so the measured height matches
         // the drawn card.
-        var h_ = pad;
-        h_ += Text(c.Title.ToUpperInvariant(), tx, top + h_, innerW, semi, 7f, AccentText, draw: draw) + K(3);
+        var height = pad;
+        height += Text(c.Title.ToUpperInvariant(), tx, top + height, innerW, semi, 7f, AccentText, draw: draw) + K(3);
         foreach (var (text, em) in c.Lines)
         {
             var size = em == Emph.Muted ? 8f : em == Emph.Strong ? 10f : 9f;
-            h_ += Text(text, tx, top + h_, innerW, Tf(em), size, Col(em), draw: draw);
+            height += Text(text, tx, top + height, innerW, Tf(em), size, Col(em), draw: draw);
         }
         if (c.Details.Count > 0)
         {
-            h_ += K(6);
+            height += K(6);
             const float gapLbl = 112;            // Beschriftungsspalte
             foreach (var (label, value) in c.Details)
             {
@@ -400,17 +400,17 @@ public sealed class PdfRenderer : IDisposable
                 // full-width line below it instead of being cut apart.
                 if (!value.Contains(' ') && Meas(f, value) > innerW - gapLbl)
                 {
-                    var h = Text(label, tx, top + h_, innerW, regular, 7.4f, Muted, draw: draw);
-                    var h2 = Text(value, tx, top + h_ + h, innerW, regular, 8.4f, Ink, draw: draw);
-                    h_ += h + h2 + K(1.5f);
+                    var h = Text(label, tx, top + height, innerW, regular, 7.4f, Muted, draw: draw);
+                    var h2 = Text(value, tx, top + height + h, innerW, regular, 8.4f, Ink, draw: draw);
+                    height += h + h2 + K(1.5f);
                     continue;
                 }
-                var a = Text(label, tx, top + h_, gapLbl - 4, regular, 7.4f, Muted, draw: draw);
-                var b = Text(value, tx + gapLbl, top + h_, innerW - gapLbl, regular, 8.4f, Ink, draw: draw);
-                h_ += Math.Max(a, b) + K(1.5f);
+                var a = Text(label, tx, top + height, gapLbl - 4, regular, 7.4f, Muted, draw: draw);
+                var b = Text(value, tx + gapLbl, top + height, innerW - gapLbl, regular, 8.4f, Ink, draw: draw);
+                height += Math.Max(a, b) + K(1.5f);
             }
         }
-        return h_ + pad;
+        return height + pad;
     }
 
     private void Parties(PartiesBlock pb)
@@ -462,7 +462,7 @@ public sealed class PdfRenderer : IDisposable
         Ensure(K(60)); Header();
         // The "Positionen" table needs at least five columns, because the sub-line width below
         // reads widths[0] to widths[4].
-        bool wasPositions = t.Title == "Positionen";
+        bool isPositions = t.Title == "Positionen";
         foreach (var r in t.Rows)
         {
             var maxH = 0f;
@@ -472,15 +472,15 @@ public sealed class PdfRenderer : IDisposable
             {
                 var indent = i == 0 && r.Indent ? 10f : 0;
                 // Bezeichnung der Positionen halbfett
-                var wide = wasPositions && i == 1;
+                var wide = isPositions && i == 1;
                 hs[i] = TextH(r.Cells[i], widths[i] - 10 - indent, wide || r.Bold ? semi : regular, 8.6f);
                 maxH = Math.Max(maxH, hs[i]);
             }
             var subH = 0f;
             // Position sub-lines start under column 1 and span columns 1 to 4; other tables start
             // them at column 0 across two columns.
-            var subL = wasPositions ? widths[0] : 0f;
-            var subC = wasPositions ? widths[1] + widths[2] + widths[3] + widths[4] - 10 : widths[0] + widths[1] - 10;
+            var subL = isPositions ? widths[0] : 0f;
+            var subC = isPositions ? widths[1] + widths[2] + widths[3] + widths[4] - 10 : widths[0] + widths[1] - 10;
             foreach (var (sub, _) in r.Sub) subH += TextH(sub, subC, regular, 7.6f);
             var need = maxH + subH + K(8);
             // The column header is repeated on every new page a table runs onto.
@@ -491,8 +491,8 @@ public sealed class PdfRenderer : IDisposable
             for (var i = 0; i < t.Cols.Count && i < r.Cells.Length; i++)
             {
                 var indent = i == 0 && r.Indent ? 10f : 0;
-                var wide = wasPositions && i == 1;
-                var em = wide || r.Bold || (i == t.Cols.Count - 1 && t.Cols[i].Align == Align.End && wasPositions)
+                var wide = isPositions && i == 1;
+                var em = wide || r.Bold || (i == t.Cols.Count - 1 && t.Cols[i].Align == Align.End && isPositions)
                     ? semi : regular;
                 Text(r.Cells[i], cx + 5 + indent, y + 4, widths[i] - 10 - indent, em, 8.6f, Ink, t.Cols[i].Align);
                 cx += widths[i];
