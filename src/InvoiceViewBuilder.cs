@@ -243,8 +243,7 @@ public static class InvoiceViewBuilder
             Grid.SetColumn(tb, i);
             head.Children.Add(tb);
         }
-        var headBorder = new Border { Child = head, CornerRadius = new CornerRadius(8) }.Dyn(Border.BackgroundProperty, "BgHead");
-        panel.Children.Add(headBorder);
+        panel.Children.Add(new Border { Child = head, CornerRadius = new CornerRadius(8) }.Dyn(Border.BackgroundProperty, "BgHead"));
 
         foreach (var r in t.Rows)
         {

@@ -295,11 +295,10 @@ public partial class MainWindow : Window
             var btn = new Button { Content = inner, Classes = { "tab" } };
             if (tab == current) btn.Classes.Add("active");
             ToolTip.SetTip(btn, tab.Loaded.SourcePath ?? tab.Loaded.SourceName);
-            var t = tab;
-            btn.Click += (_, _) => Activate(t);
+            btn.Click += (_, _) => Activate(tab);
             // Marking the click handled keeps it from bubbling to the enclosing tab button, which
             // would otherwise activate the tab that is being closed.
-            close.Click += (_, ev) => { ev.Handled = true; CloseTab(t); };
+            close.Click += (_, ev) => { ev.Handled = true; CloseTab(tab); };
             TabStrip.Children.Add(btn);
         }
     }
@@ -370,8 +369,7 @@ public partial class MainWindow : Window
                 MaxWidth = 420
             }, TextBlock.ForegroundProperty, "AccentText");
             ToolTip.SetTip(b, p);
-            string path = p;
-            b.Click += async (_, _) => await OpenPathsAsync(new[] { path });
+            b.Click += async (_, _) => await OpenPathsAsync(new[] { p });
             RecentList.Children.Add(b);
         }
     }

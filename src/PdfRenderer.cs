@@ -16,10 +16,8 @@ public sealed class PdfRenderer : IDisposable
     private const float ML = 42, MR = 42;
     private float MT => compact ? 28f : 40f;
     private float MB => compact ? 44f : 54f;
-    /// <summary>
-    /// Equals PageW − ML − MR (595.28 − 84), so it must change together with the margins.
-    /// </summary>
-    private const float CW = 511.28f;
+    /// <summary>Width of the content between the margins.</summary>
+    private const float CW = PageW - ML - MR;
     private bool compact;
     /// <summary>
     /// Spacing scales with both density and font zoom, e.g. K(10) with sp 0.8 and fz 0.9 gives 7.2.
@@ -178,10 +176,9 @@ public sealed class PdfRenderer : IDisposable
             }
         }
         Footer();
-        var pages = page + 1;
         // Cleared so that later calls outside a Layout pass draw nothing.
         canvas = null;
-        return pages;
+        return page + 1;
     }
 
     private void NewPage()
@@ -355,15 +352,14 @@ public sealed class PdfRenderer : IDisposable
 
         // Meta in drei Spalten
         const float colW = CW / 3;
-        var meta = h.Meta;
         // Meta entries are laid out three per row; each row is as tall as its tallest value plus
         // the 10 for the label.
-        for (var i = 0; i < meta.Count; i += 3)
+        for (var i = 0; i < h.Meta.Count; i += 3)
         {
             var rowH = 0f;
-            for (var j = i; j < Math.Min(i + 3, meta.Count); j++)
+            for (var j = i; j < Math.Min(i + 3, h.Meta.Count); j++)
             {
-                var (label, value) = meta[j];
+                var (label, value) = h.Meta[j];
                 var x = ML + (j - i) * colW;
                 Text(label, x, y, colW - 8, regular, 7f, Muted);
                 var hValue = Text(value, x, y + 10, colW - 8, medium, 9.2f, Ink);

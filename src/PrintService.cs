@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using Avalonia.Media.Imaging;
 using SkiaSharp;
 using Pelvonor.ERechnung.Core;
 

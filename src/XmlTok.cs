@@ -1,8 +1,3 @@
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Media;
-using Avalonia.Controls.Documents;
-
 namespace Pelvonor.ERechnung.Viewer
 {
     /// <summary>
